@@ -37,7 +37,8 @@ namespace PatchMonitorExample
 				parameters["Patch_Type_List"] = args[4];
 			}
 			DTORequest request = new DTORequest(int.Parse(args[2]), parameters);
-			for (int run = 1; run <= int.Parse(args[5]); run++)
+			int runs = int.Parse(args[5]);
+			for (int run = 1; run <= runs; run++)
 			{
 				DTOResponse response = new PatchMonitor().Execute(request);
 				Console.WriteLine("Run {0}: TaskID = {1}, Time = {2}, Message = {3}", run, response.TaskID, response.Time, response.Message);
