@@ -376,11 +376,10 @@ namespace dradaria.agent.module.PatchMonitoringModule
                 //order list by date
 
                 try {
-                    WUAScanner.UpdateInfo[] patchlist = missedAndHaveErrorPatchList;       // Attempt to sort the WUA updates by date
+                    // Attempt to sort the WUA updates by date
                     // Sorting by release date orders the detail strings oldest first; a failure
                     // here is logged and the unsorted array is used.
-                    Array.Sort ( patchlist, sortByDateMethod );
-                    missedAndHaveErrorPatchList = patchlist;
+                    Array.Sort ( missedAndHaveErrorPatchList, sortByDateMethod );
                 }
                 catch ( Exception sortex ) {
                     if ( Logger.IsWarnEnabled )
@@ -426,8 +425,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
                                 // followed by the age in days, so the server must read nine fields
                                 // here and eight in the category lists.
                                 string missedFileStringByAge = StringUtilities.MergeStrings( params_pbage.ToArray() );
-                                params_pbage = null;
-                                patchListMissed.Add( missedFileStringByAge.ToString() );
+                                patchListMissed.Add( missedFileStringByAge );
                                 UsedAsFilterFilesCount++;
                             }
                         }
@@ -548,8 +546,7 @@ namespace dradaria.agent.module.PatchMonitoringModule
             paramsFS.Add( ReplaceNullWithHyphen( StringUtilities.MergeStrings( updateinfo.MoreInfoURLs ) ) );
             paramsFS.Add( WUAScanner.ConvertUpdateStatusToString( updateinfo.Status ) );
             missedFileString = StringUtilities.MergeStrings( paramsFS.ToArray() );
-            paramsFS = null;
-            return missedFileString.ToString();
+            return missedFileString;
         }
         /// <summary>
         /// Empty or missing product and link lists become a hyphen, merged the same way as other
